@@ -1,0 +1,8 @@
+using System;
+
+namespace FENRELIA.WebService.Exceptions
+{
+    public class EDLWSException : Exception
+    {
+    }
+}
