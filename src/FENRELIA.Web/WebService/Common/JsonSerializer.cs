@@ -11,7 +11,7 @@ namespace FENRELIA.WebService.Common
 
         public T Deserialize<T>(string serializedText)
         {
-            return default(T);
+            return new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<T>(serializedText);
         }
     }
 }
