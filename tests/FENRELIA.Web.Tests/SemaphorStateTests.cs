@@ -46,7 +46,7 @@ namespace FENRELIA.Web.Tests
         {
             var buffer = new byte[2048];
             var result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), new CancellationTokenSource(5000).Token);
-            return result.MessageType == WebSocketMessageType.Close ? "close" : Encoding.UTF8.GetString(buffer, 0, result.Count);
+            return Encoding.UTF8.GetString(buffer, 0, result.Count);
         }
 
         private static async Task<JObject> Ask(ClientWebSocket socket, object request)
