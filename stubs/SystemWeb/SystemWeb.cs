@@ -38,7 +38,7 @@ namespace System.Web
             IsWebSocketRequest = isWebSocketRequest;
         }
 
-        // set by the host for the request it serves; flows into the WebSocket function it runs for it
+        // set by the host while the handler serves the request; null in the WebSocket function it runs after it
         public static HttpContext Current
         {
             get { return current.Value; }

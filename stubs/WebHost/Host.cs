@@ -68,6 +68,8 @@ namespace WebHost
                 return;
             }
 
+            // as on IIS, the WebSocket function runs after the request, without HttpContext.Current
+            HttpContext.Current = null;
             var webSocketContext = await listenerContext.AcceptWebSocketAsync(null);
             using (var webSocket = webSocketContext.WebSocket)
             {

@@ -1,12 +1,18 @@
+using FENRELIA.WebService;
 using FENRELIA.WebService.Common;
 using FENRELIA.WebService.Model;
+using FENRELIA.WebService.Service;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -131,18 +137,29 @@ namespace FENRELIA.Web.Tests
         }
 
         [Fact]
-        public async Task Close_is_answered_and_later_pushes_pass_the_closed_socket_by()
+        public async Task Close_is_answered_and_the_next_push_passes_closed_sockets_by_and_lets_dropped_ones_go()
         {
             var closing = await Connect();
             var staying = await Connect();
+            var dropping = await Connect();
             await Register(closing, "CLOSE", new long[] { 1 });
             await Register(staying, "CLOSE", new long[] { 1 });
+            await Register(dropping, "DROP", new long[] { 1 });
 
             await closing.CloseAsync(WebSocketCloseStatus.NormalClosure, string.Empty, CancellationToken.None);
             Assert.Equal(WebSocketState.Closed, closing.State);
 
+            dropping.Abort();
+            var clients = (IDictionary)typeof(WebSocketHandler<Dictionary<string, List<long>>, FenreliaMessage>).GetField("webSockets", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Func<WebSocket[]> dropped = () => clients.Keys.Cast<WebSocket>().Where(s => ((Dictionary<string, List<long>>)clients[s]).ContainsKey("DROP")).ToArray();
+            for (int i = 0; i < 500 && dropped().Single().State == WebSocketState.Open; i++)
+            {
+                await Task.Delay(10);
+            }
+
             await Push("semaphorState=red&actionCode=CLOSE&objectId=1");
             Assert.Equal("CLOSE|red|1", await Receive(staying));
+            Assert.Empty(dropped());
         }
 
         [Fact]

@@ -9,6 +9,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.WebSockets;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -77,6 +78,9 @@ namespace FENRELIA.WebService
         private static Dictionary<WebSocket, TWSParameter> webSockets = new Dictionary<WebSocket, TWSParameter>();
         private static Dictionary<string, THTTPMessage> sendedMessages = new Dictionary<string, THTTPMessage>();
 
+
+        // a WebSocket takes one send at a time: each socket's sends wait here for the one before
+        private static ConditionalWeakTable<WebSocket, SemaphoreSlim> sendLocks = new ConditionalWeakTable<WebSocket, SemaphoreSlim>();
 
         private const int maxMessageSize = 2048;
         private IMessageSerializer messageSerializer = new JsonNetSerializer();
@@ -177,18 +181,21 @@ namespace FENRELIA.WebService
                 WSRequestMessage wsMessage = ParseWSMessage(receivedString);
 
                 TWSParameter wsParams;
-                if (WebSocketHandler<TWSParameter, THTTPMessage>.webSockets.TryGetValue(webSocket, out wsParams))
+                lock (WebSocketHandler<TWSParameter, THTTPMessage>.webSockets)
                 {
-                    Tuple<string, Dictionary<string, List<long>>> result = this.messageProcessingService.ProcessWSMessage(wsMessage, wsParams, webSocketContext.UserHostAddress);
+                    if (WebSocketHandler<TWSParameter, THTTPMessage>.webSockets.TryGetValue(webSocket, out wsParams))
+                    {
+                        Tuple<string, Dictionary<string, List<long>>> result = this.messageProcessingService.ProcessWSMessage(wsMessage, wsParams, webSocketContext.UserHostAddress);
 
-                    responseMessage.ResponseData = result.Item1;
-                    newRegistrations = result.Item2;
-                    newRegistrationTimestamp = (wsMessage.SemaphorDataTimeStamp > 0) ? wsMessage.SemaphorDataTimeStamp : DateTime.Now.Ticks;
+                        responseMessage.ResponseData = result.Item1;
+                        newRegistrations = result.Item2;
+                        newRegistrationTimestamp = (wsMessage.SemaphorDataTimeStamp > 0) ? wsMessage.SemaphorDataTimeStamp : DateTime.Now.Ticks;
 
-                }
-                else
-                {
-                    log.Warn("WebSocketHandler procesing WS frame, there is no WebSocket instance in the Clients collecion. IP: " + webSocketContext.UserHostAddress);
+                    }
+                    else
+                    {
+                        log.Warn("WebSocketHandler procesing WS frame, there is no WebSocket instance in the Clients collecion. IP: " + webSocketContext.UserHostAddress);
+                    }
                 }
             }
             catch (EDLWSException)
@@ -207,7 +214,7 @@ namespace FENRELIA.WebService
 
             log.Info("WebSocketHandler.ProcessWSRequestMessageAsync WS message processed, sending WS response, responseText: '" + responseText + "' IP: " + webSocketContext.UserHostAddress);
 
-            await webSocket.SendAsync(new ArraySegment<byte>(responseData), WebSocketMessageType.Text, true, cancellationToken);
+            await SendOneAtATimeAsync(webSocket, responseData, cancellationToken);
 
 
 
@@ -228,12 +235,15 @@ namespace FENRELIA.WebService
                         string messageKey = string.Format("{0}|{1}", registration.Key, actionId);
 
                         THTTPMessage previousMessage;
-                        if (WebSocketHandler<TWSParameter, THTTPMessage>.sendedMessages.TryGetValue(messageKey, out previousMessage) && previousMessage is FenreliaMessage)
+                        lock (WebSocketHandler<TWSParameter, THTTPMessage>.webSockets)
                         {
-                            var previousFENRELIAMessage = previousMessage as FenreliaMessage;
-                            if (previousFENRELIAMessage.IncomingTimeStamp > newRegistrationTimestamp)
+                            if (WebSocketHandler<TWSParameter, THTTPMessage>.sendedMessages.TryGetValue(messageKey, out previousMessage) && previousMessage is FenreliaMessage)
                             {
-                                SendDataToClient(previousFENRELIAMessage, webSocket);
+                                var previousFENRELIAMessage = previousMessage as FenreliaMessage;
+                                if (previousFENRELIAMessage.IncomingTimeStamp > newRegistrationTimestamp)
+                                {
+                                    SendDataToClient(previousFENRELIAMessage, webSocket);
+                                }
                             }
                         }
                     }
@@ -246,13 +256,13 @@ namespace FENRELIA.WebService
         {
             string responseMessage = incomigHttpMessage.CreateClientMessageText();
 
-            log.Info("WebSocketHandler: Resending message because of more actual on the server side, responseMessage: '" + responseMessage + "'. (URL: " + HttpContext.Current.Request.RawUrl + ")");
+            log.Info("WebSocketHandler: Resending message because of more actual on the server side, responseMessage: '" + responseMessage + "'. (URL: " + HttpContext.Current?.Request.RawUrl + ")");
 
             var cancellationToken = new CancellationToken();
 
             var responseData = Encoding.UTF8.GetBytes(responseMessage);
 
-            webSocket.SendAsync(new ArraySegment<byte>(responseData), WebSocketMessageType.Text, true, cancellationToken);
+            _ = SendOneAtATimeAsync(webSocket, responseData, cancellationToken);
         }
 
         private WSRequestMessage ParseWSMessage(string messageText)
@@ -334,7 +344,7 @@ namespace FENRELIA.WebService
 
                 foreach (var webSocket in receivers)
                 {
-                    webSocket.SendAsync(new ArraySegment<byte>(responseData), WebSocketMessageType.Text, true, cancellationToken);
+                    _ = SendOneAtATimeAsync(webSocket, responseData, cancellationToken);
                 }
             }
         }
@@ -349,7 +359,7 @@ namespace FENRELIA.WebService
                 bool remove = false;
                 try
                 {
-                    remove = (ws.State == WebSocketState.Closed);
+                    remove = (ws.State == WebSocketState.Closed || ws.State == WebSocketState.Aborted);
                 }
                 catch (ObjectDisposedException)
                 {
@@ -364,6 +374,20 @@ namespace FENRELIA.WebService
             foreach (var ws in wsToRemove)
             {
                 WebSocketHandler<TWSParameter, THTTPMessage>.webSockets.Remove(ws);
+            }
+        }
+
+        private static async Task SendOneAtATimeAsync(WebSocket webSocket, byte[] data, CancellationToken cancellationToken)
+        {
+            SemaphoreSlim sendLock = sendLocks.GetValue(webSocket, ws => new SemaphoreSlim(1));
+            await sendLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+            try
+            {
+                await webSocket.SendAsync(new ArraySegment<byte>(data), WebSocketMessageType.Text, true, cancellationToken).ConfigureAwait(false);
+            }
+            finally
+            {
+                sendLock.Release();
             }
         }
         #endregion
