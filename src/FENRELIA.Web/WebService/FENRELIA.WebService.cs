@@ -94,12 +94,12 @@ namespace FENRELIA.WebService
 
         public void ProcessHTTPMessage(HttpContext context)
         {
-            THTTPMessage defaultMessage = messageProcessingService.ParseHttpMessage(context);
+            THTTPMessage httpMessage = messageProcessingService.ParseHttpMessage(context);
 
-            if (defaultMessage.IsValid())
+            if (httpMessage.IsValid())
             {
                 log.Info("WebSocketHandler: Incomming HTTP-message parsed and valid. (URL: " + context.Request.RawUrl + ")");
-                SendDataToClient(defaultMessage);
+                SendDataToClient(httpMessage);
             }
             else
             {
@@ -252,9 +252,9 @@ namespace FENRELIA.WebService
 
         }
 
-        private void SendDataToClient(FenreliaMessage incomigHttpMessage, WebSocket webSocket)
+        private void SendDataToClient(FenreliaMessage incomingHttpMessage, WebSocket webSocket)
         {
-            string responseMessage = incomigHttpMessage.CreateClientMessageText();
+            string responseMessage = incomingHttpMessage.CreateClientMessageText();
 
             log.Info("WebSocketHandler: Resending message because of more actual on the server side, responseMessage: '" + responseMessage + "'. (URL: " + HttpContext.Current?.Request.RawUrl + ")");
 
@@ -291,7 +291,7 @@ namespace FENRELIA.WebService
             return returnValue;
         }
 
-        #region Cliens collection methods
+        #region Clients collection methods
         private void AddNewSocket(WebSocket webSocket, AspNetWebSocketContext webSocketContext)
         {
 
@@ -321,9 +321,9 @@ namespace FENRELIA.WebService
         #endregion
 
         #region Protocoling
-        private void SendDataToClient(THTTPMessage incomigHttpMessage)
+        private void SendDataToClient(THTTPMessage incomingHttpMessage)
         {
-            string responseMessage = messageProcessingService.CreateWSResponseMessage(incomigHttpMessage);
+            string responseMessage = messageProcessingService.CreateWSResponseMessage(incomingHttpMessage);
 
             log.Info("WebSocketHandler: Incomming HTTP-message processed, responseMessage: '" + responseMessage + "'. (URL: " + HttpContext.Current.Request.RawUrl + ")");
 
@@ -334,11 +334,11 @@ namespace FENRELIA.WebService
 
             lock (WebSocketHandler<TWSParameter, THTTPMessage>.webSockets)
             {
-                sendedMessages[(incomigHttpMessage as FenreliaMessage).CreateIdentificationText()] = incomigHttpMessage;
+                sendedMessages[(incomingHttpMessage as FenreliaMessage).CreateIdentificationText()] = incomingHttpMessage;
 
                 RemoveClosedSockets();
 
-                var receivers = messageProcessingService.ClientsSelector(WebSocketHandler<TWSParameter,THTTPMessage>.webSockets, incomigHttpMessage).ToArray();
+                var receivers = messageProcessingService.ClientsSelector(WebSocketHandler<TWSParameter,THTTPMessage>.webSockets, incomingHttpMessage).ToArray();
 
                 log.Info(string.Format("WebSocketHandler: there are {0} WS-clients to receive responseMessage: '{1}'. (URL: {2})", receivers.Length, responseMessage, HttpContext.Current.Request.RawUrl));
 

@@ -123,12 +123,12 @@ namespace FENRELIA.WebService.Service
 
         }
 
-        public IEnumerable<WebSocket> ClientsSelector(Dictionary<WebSocket, Dictionary<string, List<long>>> clients, FenreliaMessage incomigHttpMessage)
+        public IEnumerable<WebSocket> ClientsSelector(Dictionary<WebSocket, Dictionary<string, List<long>>> clients, FenreliaMessage incomingHttpMessage)
         {
             return clients.Where(n => n.Key != null &&
                                 n.Key.State == WebSocketState.Open &&
-                                n.Value.TryGetValue(incomigHttpMessage.ActionCode, out List<long> ids) &&
-                                ids.Contains(incomigHttpMessage.ObjectId))
+                                n.Value.TryGetValue(incomingHttpMessage.ActionCode, out List<long> ids) &&
+                                ids.Contains(incomingHttpMessage.ObjectId))
                                  .Select(n => n.Key);
         }
 

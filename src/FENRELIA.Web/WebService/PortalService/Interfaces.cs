@@ -23,7 +23,7 @@ namespace FENRELIA.WebService.Interfaces
 
         string CreateWSResponseMessage(THTTPMessage httpMessage);
 
-        IEnumerable<WebSocket> ClientsSelector(Dictionary<WebSocket, TWSParameter> clients, THTTPMessage incomigHttpMessage);
+        IEnumerable<WebSocket> ClientsSelector(Dictionary<WebSocket, TWSParameter> clients, THTTPMessage incomingHttpMessage);
 
     }
 }
