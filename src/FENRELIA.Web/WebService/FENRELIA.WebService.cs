@@ -114,7 +114,6 @@ namespace FENRELIA.WebService
                 log.Info("WebSocketHandler is processing new WS connection request. (URL: " + webSocketContext.RawUrl + ", IP: " + webSocketContext.UserHostAddress.ToString() + ")");
 
                 WebSocket socket = webSocketContext.WebSocket;
-                WebSocketState stat = socket.State;
 
                 AddNewSocket(socket, webSocketContext);
 
@@ -269,9 +268,7 @@ namespace FENRELIA.WebService
         {
             try
             {
-                WSRequestMessage wsMessage = messageSerializer.Deserialize<WSRequestMessage>(messageText);
-
-                return wsMessage;
+                return messageSerializer.Deserialize<WSRequestMessage>(messageText);
             }
             catch (Exception err)
             {
@@ -286,9 +283,7 @@ namespace FENRELIA.WebService
         {
             var encodedDataAsBytes = System.Convert.FromBase64String(encodedString);
 
-            var returnValue = System.Text.Encoding.UTF8.GetString(encodedDataAsBytes);
-
-            return returnValue;
+            return System.Text.Encoding.UTF8.GetString(encodedDataAsBytes);
         }
 
         #region Clients collection methods

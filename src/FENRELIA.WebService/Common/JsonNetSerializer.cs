@@ -14,9 +14,7 @@ namespace FENRELIA.WebService.Common
             jSettings.Formatting = Formatting.Indented;
             jSettings.Converters.Add(new IsoDateTimeConverter() { DateTimeFormat = this.DateTimeFormat });
 
-            var result = JsonConvert.SerializeObject(serializedObject, jSettings);
-
-            return result;
+            return JsonConvert.SerializeObject(serializedObject, jSettings);
         }
 
 
@@ -27,13 +25,7 @@ namespace FENRELIA.WebService.Common
             jSettings.Formatting = Formatting.Indented;
             jSettings.Converters.Add(new IsoDateTimeConverter() { DateTimeFormat = this.DateTimeFormat });
 
-
-            T result = JsonConvert.DeserializeObject<T>(serializedText, jSettings);
-
-
-
-
-            return result;
+            return JsonConvert.DeserializeObject<T>(serializedText, jSettings);
         }
     }
 }

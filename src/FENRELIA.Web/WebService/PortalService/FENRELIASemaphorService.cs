@@ -65,9 +65,7 @@ namespace FENRELIA.WebService.Service
 
         public Dictionary<string,List<long>> GetNewWSParameters(WebSocket webSocket, AspNetWebSocketContext webSocketContext)
         {
-            Dictionary<string, List<long>> wsRegistrations = new Dictionary<string, List<long>>();
-
-            return wsRegistrations;
+            return new Dictionary<string, List<long>>();
         }
 
         public FenreliaMessage ParseHttpMessage(HttpContext context)
