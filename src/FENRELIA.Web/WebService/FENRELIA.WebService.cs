@@ -180,9 +180,9 @@ namespace FENRELIA.WebService
                 WSRequestMessage wsMessage = ParseWSMessage(receivedString);
 
                 TWSParameter wsParams;
-                lock (WebSocketHandler<TWSParameter, THTTPMessage>.webSockets)
+                lock (webSockets)
                 {
-                    if (WebSocketHandler<TWSParameter, THTTPMessage>.webSockets.TryGetValue(webSocket, out wsParams))
+                    if (webSockets.TryGetValue(webSocket, out wsParams))
                     {
                         Tuple<string, Dictionary<string, List<long>>> result = this.messageProcessingService.ProcessWSMessage(wsMessage, wsParams, webSocketContext.UserHostAddress);
 
@@ -234,9 +234,9 @@ namespace FENRELIA.WebService
                         string messageKey = string.Format("{0}|{1}", registration.Key, actionId);
 
                         THTTPMessage previousMessage;
-                        lock (WebSocketHandler<TWSParameter, THTTPMessage>.webSockets)
+                        lock (webSockets)
                         {
-                            if (WebSocketHandler<TWSParameter, THTTPMessage>.sendedMessages.TryGetValue(messageKey, out previousMessage) && previousMessage is FenreliaMessage)
+                            if (sendedMessages.TryGetValue(messageKey, out previousMessage) && previousMessage is FenreliaMessage)
                             {
                                 var previousFENRELIAMessage = previousMessage as FenreliaMessage;
                                 if (previousFENRELIAMessage.IncomingTimeStamp > newRegistrationTimestamp)
@@ -296,9 +296,9 @@ namespace FENRELIA.WebService
             {
                 log.Debug("WebSocketHandler: registering new WebSocket. (URL: " + webSocketContext.RawUrl + ")");
 
-                lock (WebSocketHandler<TWSParameter, THTTPMessage>.webSockets)
+                lock (webSockets)
                 {
-                    WebSocketHandler<TWSParameter, THTTPMessage>.webSockets.Add(webSocket, wsParams);
+                    webSockets.Add(webSocket, wsParams);
                 }
             }
 
@@ -308,9 +308,9 @@ namespace FENRELIA.WebService
         {
             log.Debug("WebSocketHandler: removing existsing WebSocket.");
 
-            lock (WebSocketHandler<TWSParameter, THTTPMessage>.webSockets)
+            lock (webSockets)
             {
-                WebSocketHandler<TWSParameter, THTTPMessage>.webSockets.Remove(webSocket);
+                webSockets.Remove(webSocket);
             }
         }
         #endregion
@@ -327,13 +327,13 @@ namespace FENRELIA.WebService
             var responseData = Encoding.UTF8.GetBytes(responseMessage);
 
 
-            lock (WebSocketHandler<TWSParameter, THTTPMessage>.webSockets)
+            lock (webSockets)
             {
                 sendedMessages[(incomingHttpMessage as FenreliaMessage).CreateIdentificationText()] = incomingHttpMessage;
 
                 RemoveClosedSockets();
 
-                var receivers = messageProcessingService.ClientsSelector(WebSocketHandler<TWSParameter,THTTPMessage>.webSockets, incomingHttpMessage).ToArray();
+                var receivers = messageProcessingService.ClientsSelector(webSockets, incomingHttpMessage).ToArray();
 
                 log.Info(string.Format("WebSocketHandler: there are {0} WS-clients to receive responseMessage: '{1}'. (URL: {2})", receivers.Length, responseMessage, HttpContext.Current.Request.RawUrl));
 
@@ -368,7 +368,7 @@ namespace FENRELIA.WebService
 
             foreach (var ws in wsToRemove)
             {
-                WebSocketHandler<TWSParameter, THTTPMessage>.webSockets.Remove(ws);
+                webSockets.Remove(ws);
             }
         }
 
